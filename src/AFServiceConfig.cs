@@ -82,13 +82,13 @@ namespace OSIsoft.Setup.AF
             var connectString = _connectString;
             connectString = connectString.Trim();
             var retVal = connectString.ToLower().IndexOf(searchText.ToLower()) + searchText.Length;
-            if (retVal >= 0 && retVal <= connectString.Length)
+            if (retVal >= searchText.Length && retVal <= connectString.Length)
             {
                 connectString = connectString.Substring(retVal, connectString.Length - retVal);
                 connectString = connectString.Trim();
                 searchText = "=";
                 retVal = connectString.IndexOf(searchText.ToLower()) + searchText.Length;
-                if (retVal >= 0 && retVal <= connectString.Length)
+                if (retVal >= searchText.Length && retVal <= connectString.Length)
                 {
                     connectString = connectString.Substring(retVal, connectString.Length - retVal);
                     connectString = connectString.Trim();

@@ -16,7 +16,7 @@ public sealed class AssemblyProductVersionAttribute : Attribute
 
     public override string ToString()
     {
-        return "BuildLabel: " + ProductVersion;
+        return "ProductVersion: " + ProductVersion;
     }
 }
 
