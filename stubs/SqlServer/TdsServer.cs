@@ -4,6 +4,7 @@
 // The data file is read anew for each request. Usage: mono SqlServerStandIn.exe PORT DATAFILE
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -298,6 +299,35 @@ namespace SqlServerStandIn
                 var collation = (string) Database(data, (string) p["@databaseName"])?.Attribute("collation");
                 var model = (string) Database(data, "model")?.Attribute("collation");
                 return Table.Of(new Table(("", true)).Add(collation != null && model != null && collation != model ? 1 : 0));
+            }
+            if (sql == "sp_spaceused @updateusage = N'TRUE'")
+            {
+                // Sizes in KB from the data: the files' size, and reserved, data and index space.
+                Func<string, long> kb = name => (long?) database.Attribute(name + "KB") ?? 0;
+                Func<long, string> mb = size => (size / 1024.0).ToString("0.00", CultureInfo.InvariantCulture) + " MB";
+                return Table.Of(
+                    new Table(("database_name", false), ("database_size", false), ("unallocated space", false))
+                        .Add((string) database.Attribute("name"), mb(kb("size")), mb(kb("size") - kb("reserved"))),
+                    new Table(("reserved", false), ("data", false), ("index_size", false), ("unused", false))
+                        .Add(kb("reserved") + " KB", kb("data") + " KB", kb("index") + " KB",
+                            kb("reserved") - kb("data") - kb("index") + " KB"));
+            }
+            if (sql == "xp_fixeddrives")
+            {
+                var drives = new Table(("drive", false), ("MB free", true));
+                drives.Rows.AddRange(data.Elements("drive").Select(d => new object[] {(string) d.Attribute("letter"), (int) d.Attribute("free")}));
+                return Table.Of(drives);
+            }
+            if (sql.StartsWith("SELECT B.physical_device_name FROM ( SELECT msdb.dbo.backupset.database_name, MAX(msdb.dbo.backupset.backup_finish_date)"))
+            {
+                // The devices of each database's latest full backup ('D') in the backup history.
+                var full = data.Elements("backup").Where(b => (string) b.Attribute("type") == "D").ToList();
+                var devices = new Table(("physical_device_name", false));
+                devices.Rows.AddRange(full.Where(b => !full.Any(o =>
+                        string.Equals((string) o.Attribute("database"), (string) b.Attribute("database"), StringComparison.OrdinalIgnoreCase) &&
+                        (DateTime) o.Attribute("finished") > (DateTime) b.Attribute("finished")))
+                    .Select(b => new object[] {(string) b.Attribute("device")}));
+                return Table.Of(devices);
             }
             return null;
         }
