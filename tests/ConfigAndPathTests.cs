@@ -5,21 +5,8 @@ using Xunit;
 
 namespace OSIsoft.Setup.AF.Tests
 {
-    public class ConfigAndPathTests : IDisposable
+    public class ConfigAndPathTests : TempFolderTest
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
-        public ConfigAndPathTests()
-        {
-            TestRegistry.Reset();
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-
         private string WriteConfig(string folder, string connectString)
         {
             Directory.CreateDirectory(folder);
@@ -32,8 +19,8 @@ namespace OSIsoft.Setup.AF.Tests
         [Fact]
         public void ConfigFileGivesServerAndDatabase()
         {
-            var path = WriteConfig(_folder, "Persist Security Info=False;Integrated Security=SSPI;server=localhost\\SQL1;Database = PIFD ;Application Name=AF");
-            Assert.Equal(path, AfServiceConfig.FindConfigFile(_folder));
+            var path = WriteConfig(Folder, "Persist Security Info=False;Integrated Security=SSPI;server=localhost\\SQL1;Database = PIFD ;Application Name=AF");
+            Assert.Equal(path, AfServiceConfig.FindConfigFile(Folder));
 
             var config = new AfServiceConfig(path);
             Assert.True(config.TryGetServer(out var server));
@@ -45,19 +32,19 @@ namespace OSIsoft.Setup.AF.Tests
         [Fact]
         public void AbsentKeyOrBadServerGivesFalse()
         {
-            var config = new AfServiceConfig(WriteConfig(_folder, "Server=HOST"));
+            var config = new AfServiceConfig(WriteConfig(Folder, "Server=HOST"));
             Assert.True(config.TryGetServer(out var server));
             Assert.Equal("HOST", server);
             Assert.False(config.TryGetDatabase(out _));
 
-            Assert.False(new AfServiceConfig(WriteConfig(_folder, "Server HOST")).TryGetServer(out _));
-            Assert.False(new AfServiceConfig(WriteConfig(_folder, "Database=PIFD")).TryGetServer(out _));
+            Assert.False(new AfServiceConfig(WriteConfig(Folder, "Server HOST")).TryGetServer(out _));
+            Assert.False(new AfServiceConfig(WriteConfig(Folder, "Database=PIFD")).TryGetServer(out _));
         }
 
         [Fact]
         public void FindConfigFileErrors()
         {
-            Assert.Null(AfServiceConfig.FindConfigFile(_folder));
+            Assert.Null(AfServiceConfig.FindConfigFile(Folder));
             Assert.Throws<NullReferenceException>(() => AfServiceConfig.FindConfigFile(null));
             Assert.Null(AfServiceConfig.FindConfigFilePre26());
         }
@@ -65,12 +52,12 @@ namespace OSIsoft.Setup.AF.Tests
         [Fact]
         public void Pre26RegistryValuesFindTheConfigFile()
         {
-            var path = WriteConfig(_folder, "server=SRV;database=PIFD");
-            TestRegistry.Set(@"SOFTWARE\PISystem\AF Server", "CurrentInstallationPath", _folder);
+            var path = WriteConfig(Folder, "server=SRV;database=PIFD");
+            TestRegistry.Set(@"SOFTWARE\PISystem\AF Server", "CurrentInstallationPath", Folder);
             TestRegistry.Set(@"SOFTWARE\PISystem\AF Server\InstallData", "FDSQLDBSERVER", "SRV");
             TestRegistry.Set(@"SOFTWARE\PISystem\AF Server\InstallData", "FDSQLDBNAME", "PIFD");
 
-            Assert.Equal(_folder + @"\", AfPathsPre26.GetExistingInstallationPath());
+            Assert.Equal(Folder + @"\", AfPathsPre26.GetExistingInstallationPath());
             Assert.Equal("SRV", AfPathsPre26.GetFdSqlDbServer());
             Assert.Equal("PIFD", AfPathsPre26.GetFdSqlDbName());
             Assert.Equal(path, Path.GetFullPath(AfServiceConfig.FindConfigFilePre26()));
@@ -79,11 +66,11 @@ namespace OSIsoft.Setup.AF.Tests
         [Fact]
         public void PIHome64PathGivesInstallationPath()
         {
-            TestRegistry.Set(@"SOFTWARE\PISystem", "PIHOME", _folder);
-            WriteConfig(Path.Combine(_folder, "AF"), "server=SRV");
+            TestRegistry.Set(@"SOFTWARE\PISystem", "PIHOME", Folder);
+            WriteConfig(Path.Combine(Folder, "AF"), "server=SRV");
 
-            Assert.Equal(_folder + @"\", AfPaths.GetPIHome64Path());
-            Assert.Equal(_folder + @"\AF\", AfPaths.GetExistingInstallationPath());
+            Assert.Equal(Folder + @"\", AfPaths.GetPIHome64Path());
+            Assert.Equal(Folder + @"\AF\", AfPaths.GetExistingInstallationPath());
             Assert.NotNull(AfServiceConfig.FindConfigFile(AfPaths.GetExistingInstallationPath()));
         }
 

@@ -6,26 +6,17 @@ using Xunit;
 
 namespace OSIsoft.Setup.AF.Tests
 {
-    public class MachineTests : IDisposable
+    public class MachineTests : TempFolderTest
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
         public MachineTests()
         {
-            TestRegistry.Reset();
-            Directory.CreateDirectory(_folder);
-            Environment.SetEnvironmentVariable("WINDIR", _folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
+            Environment.SetEnvironmentVariable("WINDIR", Folder);
         }
 
         [Fact]
         public void PIHomePathComesFromPipcIni()
         {
-            File.WriteAllText(Path.Combine(_folder, "pipc.ini"), "[Other]\nPIHOME=/wrong\n[pipc]\n pihome = /opt/pipc \n");
+            File.WriteAllText(Path.Combine(Folder, "pipc.ini"), "[Other]\nPIHOME=/wrong\n[pipc]\n pihome = /opt/pipc \n");
             Assert.Equal(@"/opt/pipc\", AfPaths.GetPIHomePath());
         }
 
@@ -33,7 +24,7 @@ namespace OSIsoft.Setup.AF.Tests
         public void PIHomePathIsNullWithoutKeyOrFile()
         {
             Assert.Null(AfPaths.GetPIHomePath());
-            File.WriteAllText(Path.Combine(_folder, "pipc.ini"), "[PIPC]\nPIDATA=/opt/data\n[Other]\nPIHOME=/wrong\n");
+            File.WriteAllText(Path.Combine(Folder, "pipc.ini"), "[PIPC]\nPIDATA=/opt/data\n[Other]\nPIHOME=/wrong\n");
             Assert.Null(AfPaths.GetPIHomePath());
         }
 
@@ -54,7 +45,7 @@ namespace OSIsoft.Setup.AF.Tests
 
         private void InstallExcel(int major, string version)
         {
-            var folder = Path.Combine(_folder, version);
+            var folder = Path.Combine(Folder, version);
             Directory.CreateDirectory(folder);
             var options = new CompilerParameters {GenerateExecutable = true, OutputAssembly = Path.Combine(folder, "Excel.exe")};
             var source = "[assembly: System.Reflection.AssemblyFileVersion(\"" + version + "\")] class Excel { static void Main() {} }";

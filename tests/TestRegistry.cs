@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -28,6 +29,23 @@ namespace OSIsoft.Setup.AF.Tests
             {
                 key.SetValue(valueName, value);
             }
+        }
+    }
+
+    /// <summary>Gives each test a temporary folder and an empty test registry.</summary>
+    public abstract class TempFolderTest : IDisposable
+    {
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        protected TempFolderTest()
+        {
+            TestRegistry.Reset();
+            Directory.CreateDirectory(Folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
         }
     }
 }
