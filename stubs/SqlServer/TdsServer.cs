@@ -257,15 +257,17 @@ namespace SqlServerStandIn
             if (tables == null)
             {
                 reply.Error(50000, 16, "The SQL Server stand-in does not know this statement: " + statement);
+                reply.Done(doneToken == 0xFD ? 0xFD : 0xFE, 2, 0);
+                return;
             }
-            for (var i = 0; tables != null && i < tables.Count; i++)
+            for (var i = 0; i < tables.Count; i++)
             {
                 reply.Table(tables[i]);
                 reply.Done(doneToken, doneToken == 0xFD && i == tables.Count - 1 ? 0x10 : 0x11, tables[i].Rows.Count);
             }
-            if (tables == null || doneToken == 0xFF)
+            if (doneToken == 0xFF)
             {
-                reply.Done(doneToken == 0xFD ? 0xFD : 0xFE, tables == null ? 2 : 0, 0);
+                reply.Done(0xFE, 0, 0);
             }
         }
 
