@@ -27,7 +27,7 @@ namespace Example
             Console.WriteLine("SQL Server instances: " + string.Join(", ", AfSqlServer.GetSqlSrvInstances()));
             Console.WriteLine("PIHOME (pipc.ini): " + AfPaths.GetPIHomePath());
             Console.WriteLine("PIHOME64 (registry): " + AfPaths.GetPIHome64Path());
-            var installationPath = AfPaths.GetPIHome64Path() == null ? null : AfPaths.GetExistingInstallationPath();
+            var installationPath = AfPaths.GetExistingInstallationPath();
             Console.WriteLine("Installation path: " + installationPath);
             var configFile = (installationPath == null ? null : AfServiceConfig.FindConfigFile(installationPath)) ??
                              AfServiceConfig.FindConfigFilePre26();

@@ -22,7 +22,7 @@ namespace OSIsoft.Setup.AF
             xmldoc.Load(filepath);
             var connectString = xmldoc.SelectSingleNode("configuration/appSettings/add[@key='connectString']");
             // Stays null when the setting or its value attribute is absent.
-            _connectString = connectString?.Attributes?["value"].Value;
+            _connectString = connectString?.Attributes?["value"]?.Value;
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace OSIsoft.Setup.AF
         {
             var result = false;
             searchResult = "";
-            var connectString = _connectString;
+            var connectString = _connectString ?? "";
             connectString = connectString.Trim();
             var retVal = connectString.ToLower().IndexOf(searchText.ToLower()) + searchText.Length;
             if (retVal >= searchText.Length && retVal <= connectString.Length)

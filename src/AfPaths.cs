@@ -14,12 +14,12 @@ namespace OSIsoft.Setup.AF
         /// <summary>
         ///     Builds the AF installation path below the PIHOME64 path.
         /// </summary>
-        /// <returns>AF installation path.</returns>
+        /// <returns>AF installation path, or null when no PIHOME64 path is found.</returns>
         public static String GetExistingInstallationPath()
         {
             // GetPIHome64Path returns null on a 32-bit OS or when the value is missing.
-            // Path.Combine then throws ArgumentNullException.
-            return Path.Combine(GetPIHome64Path(), "AF").EnsureTrailingBackslash();
+            var piHome64Path = GetPIHome64Path();
+            return piHome64Path == null ? null : Path.Combine(piHome64Path, "AF").EnsureTrailingBackslash();
         }
 
         /// <summary>

@@ -39,6 +39,12 @@ namespace OSIsoft.Setup.AF.Tests
 
             Assert.False(new AfServiceConfig(WriteConfig(Folder, "Server HOST")).TryGetServer(out _));
             Assert.False(new AfServiceConfig(WriteConfig(Folder, "Database=PIFD")).TryGetServer(out _));
+
+            var path = Path.Combine(Folder, "AFService.exe.config");
+            File.WriteAllText(path, "<configuration />");
+            Assert.False(new AfServiceConfig(path).TryGetServer(out _));
+            File.WriteAllText(path, "<configuration><appSettings><add key=\"connectString\" /></appSettings></configuration>");
+            Assert.False(new AfServiceConfig(path).TryGetDatabase(out _));
         }
 
         [Fact]
@@ -78,7 +84,7 @@ namespace OSIsoft.Setup.AF.Tests
         public void MissingRegistryValuesGiveNullOrDefault()
         {
             Assert.Null(AfPaths.GetPIHome64Path());
-            Assert.Throws<ArgumentNullException>(() => AfPaths.GetExistingInstallationPath());
+            Assert.Null(AfPaths.GetExistingInstallationPath());
             Assert.Null(AfPathsPre26.GetExistingInstallationPath());
             Assert.Null(AfPathsPre26.GetFdSqlDbName());
 
