@@ -27,8 +27,7 @@ namespace OSIsoft.Setup.AF
             // machine name.
             var names = (from service in instances
                 where string.Compare(service.ServiceName, "MSSQLSERVER", StringComparison.CurrentCultureIgnoreCase) == 0
-                select Environment.MachineName into machineName
-                select machineName).ToList();
+                select Environment.MachineName).ToList();
             // Named instances follow. For example, service "MSSQL$SQLEXPRESS" on host HOST gives
             // "HOST\SQLEXPRESS".
             names.AddRange(from service in instances
