@@ -38,9 +38,9 @@ namespace OSIsoft.Setup.AF.Tests
             Assert.False(config.TryGetDatabase(out _));
 
             Assert.False(new AfServiceConfig(WriteConfig(Folder, "Server HOST")).TryGetServer(out _));
-            Assert.False(new AfServiceConfig(WriteConfig(Folder, "Database=PIFD")).TryGetServer(out _));
+            var path = WriteConfig(Folder, "Database=PIFD");
+            Assert.False(new AfServiceConfig(path).TryGetServer(out _));
 
-            var path = Path.Combine(Folder, "AFService.exe.config");
             File.WriteAllText(path, "<configuration />");
             Assert.False(new AfServiceConfig(path).TryGetServer(out _));
             File.WriteAllText(path, "<configuration><appSettings><add key=\"connectString\" /></appSettings></configuration>");
